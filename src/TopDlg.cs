@@ -624,7 +624,6 @@ namespace PicBooLoader
             // 
             this.serialPort.BaudRate = 19200;
             this.serialPort.DtrEnable = true;
-            this.serialPort.ParityReplace = ((byte)(0));
             this.serialPort.ReadBufferSize = 128;
             this.serialPort.ReadTimeout = 5000;
             this.serialPort.RtsEnable = true;
