@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -99,11 +100,11 @@ namespace PicBooLoader
         {
             TopDlg dlg = Start();
             ComboBox dev = Field<ComboBox>(dlg, "DevCmbBox");
-            Check("start: port from the settings", Field<System.IO.Ports.SerialPort>(dlg, "serialPort").PortName == "COM1"
+            Check("start: port from the settings", Field<SerialPort>(dlg, "serialPort").PortName == "COM1"
                 && Field<ComboBox>(dlg, "SeriSelCmbBox").Text == "COM1");
             Check("start: device list and selected device", dev.Items.Count == 2 && dev.Text == "PIC16F88", dev.Text);
             Check("start: the device's speed", Field<TextBox>(dlg, "SerialSpeedTxtBox").Text == "19200 bps"
-                && Field<System.IO.Ports.SerialPort>(dlg, "serialPort").BaudRate == 19200);
+                && Field<SerialPort>(dlg, "serialPort").BaudRate == 19200);
             Check("start: banner", Messages(dlg).StartsWith("<<OneBitLoader>>"));
             dlg.Dispose();
         }
@@ -114,7 +115,7 @@ namespace PicBooLoader
             ComboBox dev = Field<ComboBox>(dlg, "DevCmbBox");
             dev.SelectedIndex = 1;
             Check("device: speed of PIC16F819", Field<TextBox>(dlg, "SerialSpeedTxtBox").Text == "9600 bps"
-                && Field<System.IO.Ports.SerialPort>(dlg, "serialPort").BaudRate == 9600);
+                && Field<SerialPort>(dlg, "serialPort").BaudRate == 9600);
             Check("device: addresses of PIC16F819", Field<int>(dlg, "m_iTopAdr") == 0x7DC
                 && Field<int>(dlg, "m_iStartAdr") == 0x7E0 && Field<int>(dlg, "m_iBSize") == 0x20);
             Check("device: tooltip", Field<ToolTip>(dlg, "toolTipObl").GetToolTip(dev).StartsWith("PIC16F819"));
@@ -126,7 +127,7 @@ namespace PicBooLoader
         {
             TopDlg dlg = Start();
             Field<ComboBox>(dlg, "SeriSelCmbBox").SelectedIndex = 2;
-            Check("port: COM3 chosen", Field<System.IO.Ports.SerialPort>(dlg, "serialPort").PortName == "COM3"
+            Check("port: COM3 chosen", Field<SerialPort>(dlg, "serialPort").PortName == "COM3"
                 && Field<string[]>(dlg, "m_arSetValue")[0] == "COM3");
             dlg.Dispose();
         }
