@@ -291,6 +291,7 @@ namespace PicBooLoader
 				sr.Close();
 			}
 			catch(Exception) {
+				if(sr != null) sr.Close();
 				MsgtextBox.AppendText("\r\ncan't read hex_file(\""+fname+"\")");
 				bOk = false;
 			}

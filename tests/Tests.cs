@@ -208,6 +208,16 @@ namespace PicBooLoader
             Check("errors: unreadable file", Messages(dlg).Contains("can't read hex_file(") && received.Count == 0
                 && File.ReadAllText(Ini) == saved, Messages(dlg));
 
+            string cut = Path.Combine(Dir, "cut.hex");
+            File.WriteAllText(cut, ":0400\n");
+            ChooseFile(dlg, cut);
+            received = Write(dlg);
+            bool released = true;
+            try { File.Open(cut, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close(); }
+            catch (IOException) { released = false; }
+            Check("errors: a cut record stops and releases the file", Messages(dlg).EndsWith("can't read hex_file(\"" + cut + "\")")
+                && received.Count == 0 && released, Messages(dlg));
+
             ChooseFile(dlg, HexFile("good.hex", 0, new[] { 0x2805 }));
             Field<ComboBox>(dlg, "SeriSelCmbBox").SelectedIndex = 4;
             received = Write(dlg);
