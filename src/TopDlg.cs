@@ -619,7 +619,7 @@ namespace PicBooLoader
             // 
             this.openHexFileDlg.DefaultExt = "&Read";
             resources.ApplyResources(this.openHexFileDlg, "openHexFileDlg");
-            this.openHexFileDlg.FileOk += new System.ComponentModel.CancelEventHandler(this.openFileDialog1_FileOk);
+            this.openHexFileDlg.FileOk += new System.ComponentModel.CancelEventHandler(this.openHexFileDlg_FileOk);
             // 
             // serialPort
             // 
@@ -709,7 +709,7 @@ namespace PicBooLoader
             this.LoadBtn.BackColor = System.Drawing.SystemColors.ButtonFace;
             this.LoadBtn.Name = "LoadBtn";
             this.LoadBtn.UseVisualStyleBackColor = false;
-            this.LoadBtn.Click += new System.EventHandler(this.button1_Click);
+            this.LoadBtn.Click += new System.EventHandler(this.LoadBtn_Click);
             // 
             // FileNameTxtBox
             // 
@@ -736,7 +736,7 @@ namespace PicBooLoader
             // 
             // toolTipObl
             // 
-            this.toolTipObl.Popup += new System.Windows.Forms.PopupEventHandler(this.toolTip1_Popup);
+            this.toolTipObl.Popup += new System.Windows.Forms.PopupEventHandler(this.toolTipObl_Popup);
             // 
             // TopDlg
             // 
@@ -756,7 +756,7 @@ namespace PicBooLoader
             this.Cursor = System.Windows.Forms.Cursors.Default;
             this.MaximizeBox = false;
             this.Name = "TopDlg";
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.TopDlg_Load);
             this.DragDrop += new System.Windows.Forms.DragEventHandler(this.TopDlg_DragDrop);
             this.DragEnter += new System.Windows.Forms.DragEventHandler(this.TopDlg_DragEnter);
             this.SerialBox.ResumeLayout(false);
@@ -768,7 +768,7 @@ namespace PicBooLoader
         }
         #endregion
 
-        private void Form1_Load(object sender, System.EventArgs e)
+        private void TopDlg_Load(object sender, System.EventArgs e)
         {
 			string[] sArray;
 
@@ -810,14 +810,14 @@ namespace PicBooLoader
 
 		}
 
-		private void openFileDialog1_FileOk(object sender, System.ComponentModel.CancelEventArgs e)
+		private void openHexFileDlg_FileOk(object sender, System.ComponentModel.CancelEventArgs e)
 		{
 			m_strFileName = openHexFileDlg.FileName;
 			FileNameTxtBox.Text = m_strFileName;
 
 		}
 
-		private void button1_Click(object sender, System.EventArgs e)
+		private void LoadBtn_Click(object sender, System.EventArgs e)
 		{
 			 openHexFileDlg.ShowDialog();
 		}
@@ -916,7 +916,7 @@ namespace PicBooLoader
 
         }
 
-        private void toolTip1_Popup(object sender, PopupEventArgs e)
+        private void toolTipObl_Popup(object sender, PopupEventArgs e)
         {
 
         }
