@@ -101,7 +101,6 @@ namespace PicBooLoader
 			string linestr = null;
 			Match mc = null;
 			string msg = null;
-			Exception excep = null;
 			Regex reg = null;
 			bool bOk = true;
 
@@ -123,7 +122,6 @@ namespace PicBooLoader
 				sr.Close();
 			}
 			catch(Exception e) {
-				excep = e;
 				msg = "";
 
 				if(e is FileNotFoundException) {
@@ -305,7 +303,6 @@ namespace PicBooLoader
 
 			int iLength, hexadr, hexbin, i, iWDcnt, iWD1;
 
-            bool bContinue = true;
             bool bRet = true;
 
 			if(hexdata.Length > 0 && hexdata[0] == ':') {
@@ -449,8 +446,6 @@ namespace PicBooLoader
 			IEnumerator itr = null;
 
 			bool bData = false;
-			Exception exp = null;
-			Exception exp1 = null;
 
 			bool bOk = false;
 
@@ -539,8 +534,7 @@ namespace PicBooLoader
 							bprog = (byte)sm.ReadByte();
 
 							if(bprog == 'o') {
-								prog = progressBar.Value;
-								progressBar.Value = prog+1;
+								progressBar.Value++;
 							}
 							else {
 								bResult = false;
@@ -567,8 +561,7 @@ namespace PicBooLoader
 					}
 				}
 				catch(Exception e) {
-					exp = e;
-					MsgtextBox.AppendText("\r\n"+exp.Message);
+					MsgtextBox.AppendText("\r\n"+e.Message);
 				}
 				finally {
 					// The port is closed whether the transfer succeeds or fails.
@@ -576,8 +569,7 @@ namespace PicBooLoader
 				}
 			}
 			catch(Exception e) {
-				exp1 = e;
-				MsgtextBox.AppendText("\r\n"+exp1.Message);
+				MsgtextBox.AppendText("\r\n"+e.Message);
 			}
 
 			progressBar.Value = 0;
@@ -770,8 +762,6 @@ namespace PicBooLoader
 
         private void TopDlg_Load(object sender, System.EventArgs e)
         {
-			string[] sArray;
-
             MsgtextBox.AppendText("<<OneBitLoader>> Ver 0.06 2012/07/08\r\n" +
                 " copyright(C) J.Doe\r\n" +
                 " mailto://jdoe@mail.example\r\n" +
@@ -795,13 +785,9 @@ namespace PicBooLoader
 
 				m_arDevSetValue = new string[7];
 
-				string[] ss = m_arSetValue[3].Split(',');
+				DevCmbBox.Items.AddRange(m_arSetValue[3].Split(','));
 
-
-				DevCmbBox.Items.AddRange(ss);
-				int comboIndex = int.Parse(m_arSetValue[2]);
-
-				DevCmbBox.SelectedIndex = comboIndex;
+				DevCmbBox.SelectedIndex = int.Parse(m_arSetValue[2]);
 
 				GetDevPara();		
 
@@ -835,7 +821,6 @@ namespace PicBooLoader
 
 		private void WriteBtn_Click(object sender, System.EventArgs e)
 		{
-			bool bHe = true;
 			// Near the text box limit, the oldest 5% of the log is dropped so new messages still
 			// fit.
 			if((double)MsgtextBox.Text.Length > (double)MsgtextBox.MaxLength * 0.99 ) {
@@ -847,7 +832,7 @@ namespace PicBooLoader
 
 			// The steps run in order and stop at the first failure; the file name is saved only
 			// after a full write.
-			if(ReadHex(m_strFileName,true) == bHe && ChangeData() == bHe && SendData() == bHe ) {
+			if(ReadHex(m_strFileName,true) && ChangeData() && SendData()) {
 				m_arSetValue[1] = m_strFileName;
 				PutSetting();
 			}
