@@ -823,8 +823,8 @@ namespace PicBooLoader
 		{
 			// Near the text box limit, the oldest 5% of the log is dropped so new messages still
 			// fit.
-			if((double)MsgtextBox.Text.Length > (double)MsgtextBox.MaxLength * 0.99 ) {
-				MsgtextBox.Text = MsgtextBox.Text.Substring((int)((double)MsgtextBox.MaxLength * 0.05));
+			if(MsgtextBox.Text.Length > MsgtextBox.MaxLength * 0.99 ) {
+				MsgtextBox.Text = MsgtextBox.Text.Substring((int)(MsgtextBox.MaxLength * 0.05));
 
 			}
 
